@@ -229,7 +229,7 @@ sealed partial class VaultWindow : Form
     static bool HasKeypairLength(string text)
     {
         // The key text must be 64 to 88 characters long.
-        return text.Length is >= 64 and <= 88 && HasBase58Length(text, 64);
+        return text.Length is >= 64 and <= 88 && HasBase58Length(text.AsSpan(), 64);
     }
 
     void CopyPrivateKey(CoreWebView2 core, JsonElement msg)
@@ -317,7 +317,7 @@ sealed partial class VaultWindow : Form
         {
             using (stream)
             {
-                stream.Write(Encoding.UTF8.GetBytes(json));
+                stream.Write(Encoding.UTF8.GetBytes(json), 0, Encoding.UTF8.GetByteCount(json));
                 // Forces the bytes to disk before the swap, so the destination never points at
                 // unwritten data.
                 stream.Flush(true);
