@@ -2,21 +2,18 @@ namespace ObmeRix.WalletVault;
 
 sealed partial class VaultWindow
 {
-    const string Base58Alphabet = "123456789ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz";
-
     // True when text is Base58 and decodes to exactly length bytes.
     static bool HasBase58Length(ReadOnlySpan<char> text, int length)
     {
         // Each leading '1' stands for one zero byte.
         var zeros = 0;
         while (zeros < text.Length && text[zeros] == '1') zeros++;
-        // The rest is a number in base 58, kept here little-endian in base 256. It never needs more
-        // bytes than it has digits.
+        // The rest, a number in base 58, is kept little-endian in base 256, in no more bytes than digits.
         var number = new byte[text.Length];
         var used = 0;
         foreach (var c in text.Slice(zeros))
         {
-            var carry = Base58Alphabet.IndexOf(c);
+            var carry = "123456789ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz".IndexOf(c);
             if (carry < 0) return false;
             for (var i = 0; i < used; i++)
             {

@@ -1,6 +1,5 @@
-// Stand-in for the WebView2 runtime's Core API, which needs Windows and Microsoft Edge. It renders
-// nothing: it keeps the members that Wallet Vault uses and raises their events as the browser does,
-// and its page-side calls let a driver act as the page and its user.
+// Stand-in for WebView2's Core API, which needs Windows and Edge: the members that Wallet Vault
+// uses, raising their events as the browser does; its page-side calls act as the page and its user.
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Web.WebView2.Core;
@@ -16,7 +15,7 @@ public class CoreWebView2Environment
 {
     public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
     {
-        // The runtime keeps its profile there, so a folder that cannot be made fails the start.
+        // The profile lives there, so a folder that cannot be made fails the start.
         Directory.CreateDirectory(userDataFolder);
         return Task.FromResult(new CoreWebView2Environment());
     }
@@ -71,7 +70,7 @@ public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     public string Uri { get; set; }
     public bool IsUserInitiated { get; set; }
     public CoreWebView2PermissionState State { get; set; }
-    // The browser remembers an answer unless the handler says otherwise.
+    // Remembered unless the handler says not.
     public bool SavesInProfile { get; set; } = true;
 }
 
@@ -100,7 +99,7 @@ public class CoreWebView2
 
     public CoreWebView2Settings Settings { get; } = new();
     public string Source { get; private set; } = "about:blank";
-    // What the program posted to the page, oldest first.
+    // Posted to the page, oldest first.
     public List<string> PostedWebMessages { get; } = new();
 
     public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
@@ -128,8 +127,7 @@ public class CoreWebView2
 
     public void PostWebMessageAsJson(string webMessageAsJson) => PostedWebMessages.Add(webMessageAsJson);
 
-    // The page's side. Each call raises the event as the browser does for the page and its user,
-    // and returns what the program decided. A null response lets the request go to the network.
+    // The page's side, returning what the program decided. No response lets a request go online.
     public CoreWebView2WebResourceResponse Request(string uri, string method, CoreWebView2WebResourceContext context)
     {
         if (!filters.Any(f => (f.Context == CoreWebView2WebResourceContext.All || f.Context == context) && f.Uri.IsMatch(uri)))
@@ -149,12 +147,7 @@ public class CoreWebView2
     // frameSource is the source of the frame that asks, the top page when it is null.
     public bool OpenWindow(string uri, bool userInitiated, string frameSource = null)
     {
-        var e = new CoreWebView2NewWindowRequestedEventArgs
-        {
-            Uri = uri,
-            IsUserInitiated = userInitiated,
-            OriginalSourceFrameInfo = new() { Source = frameSource ?? Source }
-        };
+        var e = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri, IsUserInitiated = userInitiated, OriginalSourceFrameInfo = new() { Source = frameSource ?? Source } };
         NewWindowRequested?.Invoke(this, e);
         return e.Handled;
     }

@@ -1,6 +1,5 @@
-/* Stand-in for user32.dll, which does not exist off Windows: Mono loads it as libuser32.so.
-   GetForegroundWindow gives the X11 window that holds the keyboard focus; under Mono a
-   Form's Handle is its X window. */
+/* Stand-in for user32.dll off Windows: the X11 window with the keyboard focus, which under
+   Mono is a Form's Handle. */
 #include <X11/Xlib.h>
 
 void *GetForegroundWindow(void)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
@@ -7,15 +8,15 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace ObmeRix.WalletVault.Tests;
 
-// Starts the program as Main does, on a thread of its own, and drives its window from the test.
+// Runs Main on a thread of its own and drives its window.
 sealed class Vault : IDisposable
 {
     public const string Entry = "https://vault.obmerix.example/app/vault";
     public const string Recover = Entry + "?recover=1";
     static readonly nint display = XOpenDisplay(0);
-    readonly Thread ui;
-    public readonly VaultWindow Window;
-    public readonly WebView2 Web;
+    readonly Thread ui = new(() => typeof(VaultWindow).Assembly.EntryPoint.Invoke(null, null));
+    public VaultWindow Window;
+    readonly int depth;
 
     [DllImport("libX11.so.6")]
     static extern nint XOpenDisplay(nint name);
@@ -26,17 +27,15 @@ sealed class Vault : IDisposable
     [DllImport("libX11.so.6")]
     static extern int XSync(nint display, bool discard);
 
-    public Vault(string data = "")
+    public Vault(string data = null)
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data.Length > 0 ? data : Path.Combine(Path.GetTempPath(), "vault-tests"));
-        ui = new Thread(() => typeof(VaultWindow).Assembly.EntryPoint!.Invoke(null, null));
-        ui.SetApartmentState(ApartmentState.STA);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data ?? Path.GetTempPath());
         ui.Start();
-        VaultWindow? window = null;
-        Until(() => (window = Application.OpenForms.OfType<VaultWindow>().FirstOrDefault()) != null);
-        Window = window!;
-        Web = Ui(() => Window.Controls.OfType<WebView2>().Single());
+        Until(() => (Window = Application.OpenForms.OfType<VaultWindow>().FirstOrDefault()) != null);
+        depth = Depth();
     }
+
+    public WebView2 Web => (WebView2)Window.Controls[0];
 
     public CoreWebView2 Core
     {
@@ -49,20 +48,27 @@ sealed class Vault : IDisposable
 
     public T Ui<T>(Func<T> run) => (T)Window.Invoke(run);
 
-    // Runs the call on the window's thread, lets what it deferred run too, and returns the form that
-    // it left open over the window (a message box or a dialog), if any.
-    public Form? Run(Action call)
+    int Depth() => Ui(() => new StackTrace().FrameCount);
+
+    // Two round trips at one depth: no modal loop is left over from a closed form. Returns the modal form.
+    Form Settle()
     {
-        Window.BeginInvoke(call);
-        // Each round trip waits for what was queued before it, or for a modal loop that pumps it.
-        Ui(() => 0);
-        Ui(() => 0);
-        return Application.OpenForms.OfType<Form>().FirstOrDefault(f => f is not VaultWindow);
+        var last = -1;
+        Until(() => last == (last = Depth()));
+        return last > depth ? Application.OpenForms.OfType<Form>().Last() : null;
     }
 
-    public Form? Post(string json) => Run(() => Core.PostWebMessageFromPage(json));
+    // Runs the call on the window's thread, and what it defers, and returns the modal form it leaves.
+    public Form Run(Action call)
+    {
+        Settle();
+        Window.BeginInvoke(call);
+        return Settle();
+    }
 
-    // Gives the window the keyboard focus, which puts it in front for GetForegroundWindow.
+    public Form Post(string json) => Run(() => Core.PostWebMessageFromPage(json));
+
+    // The window with the keyboard focus is in front for GetForegroundWindow.
     public void Front()
     {
         XSetInputFocus(display, Ui(() => Window.Handle), 1, 0);
@@ -70,25 +76,29 @@ sealed class Vault : IDisposable
     }
 
     // Reads Mono's message box and closes it.
-    public static string Says(Form? box)
+    public static string Says(Form box)
     {
-        Assert.NotNull(box);
-        var text = (string)box!.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box);
+        var text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
         box.Invoke(new Action(box.Close));
-        return text;
+        return (string)text;
     }
 
     public static void Until(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
-        Assert.True(done());
+        for (var i = 0; !done(); i++)
+        {
+            Assert.True(i < 100);
+            Thread.Sleep(50);
+        }
     }
 
     public void Dispose()
     {
-        // The window may have closed itself already.
-        try { Window.BeginInvoke(new Action(Window.Close)); }
-        catch (InvalidOperationException) { }
-        ui.Join();
+        if (!Window.IsDisposed)
+        {
+            Settle();
+            Window.BeginInvoke(new Action(Window.Close));
+        }
+        Assert.True(ui.Join(9000));
     }
 }
