@@ -19,5 +19,5 @@ public class WebView2 : Control
     }
 
     protected override void OnPaint(PaintEventArgs e) =>
-        TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak);
+        TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
 }
