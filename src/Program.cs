@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using AppConfiguration = global::ApplicationConfiguration;
 using Microsoft.Web.WebView2.Core;
 
 namespace ObmeRix.WalletVault;
@@ -19,7 +18,7 @@ static class Program
         Environment.SetEnvironmentVariable(
             "WEBVIEW2_DEFAULT_BACKGROUND_COLOR",
             Backdrop.ToArgb().ToString("X8"));
-        AppConfiguration.Initialize();
+        ApplicationConfiguration.Initialize();
         Application.Run(new VaultWindow());
     }
 }
