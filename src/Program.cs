@@ -316,7 +316,8 @@ sealed partial class VaultWindow : Form
         {
             using (stream)
             {
-                stream.Write(Encoding.UTF8.GetBytes(json), 0, Encoding.UTF8.GetByteCount(json));
+                var bytes = Encoding.UTF8.GetBytes(json);
+                stream.Write(bytes, 0, bytes.Length);
                 // Forces the bytes to disk before the swap, so the destination never points at
                 // unwritten data.
                 stream.Flush(true);
